@@ -1,0 +1,114 @@
+using System;
+using SelviRio.Common;
+using System.Linq;
+using System.Collections.Generic;
+using SelviRio.Common.Comms;
+using System.Collections.Concurrent;
+
+namespace SelviRio.Service.Domain
+{
+    /// <summary>
+    /// Keeps one event processor per settings item, keyed by the item id, as a single process-wide
+    /// instance.
+    /// </summary>
+    internal sealed class EventProcessorManager
+    {
+        public static EventProcessorManager Instance { get; private set; } = new EventProcessorManager();
+        internal ConcurrentDictionary<Guid, EventProcessor> EventProcessors = new ConcurrentDictionary<Guid, EventProcessor>();
+
+        private EventProcessorManager()
+        {
+        }
+
+        internal void StartEventProcessors(List<SelviRioSettings> settings, int queueSize, int queueRetentionPeriod)
+        {
+            if (settings == null || settings.Count == 0)
+            {
+                Logger.Log("No complete SelviRio settings were found. No event processors were started.");
+                return;
+            }
+            foreach (SelviRioSettings setting in settings)
+            {
+                // The processor is built and its loop started before TryAdd. If the id already
+                // exists, the new processor keeps running but is not tracked anywhere.
+                if (EventProcessors.TryAdd(setting.ItemId, new EventProcessor(setting, queueSize, queueRetentionPeriod)))
+                {
+                    Logger.Log("Started event processor for SelviRio server: " + setting.AeroIP + ".");
+                }
+                else
+                {
+                    Logger.Log("Failed to start event processor for SelviRio server: " + setting.AeroIP + ".");
+                }
+            }
+        }
+
+        internal void RefreshEventProcessors(List<SelviRioSettings> allSettings, int queueSize, int queueRetentionPeriod)
+        {
+            Logger.Log("Refreshing the event processors.");
+            // Processors whose settings item no longer exists are closed first. The remaining ones
+            // are then refreshed in place, so their queued events are kept.
+            var oldEventProcessorsIds = EventProcessors.Keys.Except(allSettings.Select(s => s.ItemId)).ToList();
+            foreach (var oldEventProcessorId in oldEventProcessorsIds)
+            {
+                if (EventProcessors.TryRemove(oldEventProcessorId, out var eventProcessor))
+                {
+                    eventProcessor.Close();
+                    Logger.Log("Removed event processor for SelviRio server " + eventProcessor.Settings.AeroIP + ".");
+                }
+            }
+
+            foreach (SelviRioSettings setting in allSettings)
+            {
+                if (EventProcessors.TryGetValue(setting.ItemId, out var eventProcessor))
+                {
+                    eventProcessor.RefreshSettings(setting, queueSize, queueRetentionPeriod);
+                }
+                else
+                {
+                    EventProcessors.TryAdd(setting.ItemId, new EventProcessor(setting, queueSize, queueRetentionPeriod));
+                    Logger.Log("Started event processor for SelviRio server " + setting.AeroIP + ".");
+                }
+            }
+        }
+        internal void EnqueueToEventProcessor(EventDataDto eventDataDto, string selvirioIP, bool skipValidation = false)
+        {
+            var eventProcessor = GetEventProcessorByIP(selvirioIP);
+            if (eventProcessor == null)
+            {
+                Logger.Log("Received event " + eventDataDto.EventType + " from an unknown SelviRio server " + selvirioIP + ". The event was dropped.");
+                return;
+            }
+            // Skipping validation is meant for status events. Other event types enqueued this way
+            // have no VMS events attached, and TrySendEvent fails on them.
+            if (skipValidation)
+            {
+                eventProcessor.TryEnqueueEventForProcessingNoValidation(eventDataDto);
+            }
+            else
+            {
+                eventProcessor.TryEnqueueEventForProcessing(eventDataDto);
+            }
+        }
+
+        private EventProcessor GetEventProcessorByIP(string ip)
+        {
+            // This is a substring match, not an equality test. An address contained in another
+            // server's address can select the wrong processor, and the first match wins.
+            return EventProcessors.Values.FirstOrDefault(ep => ep.Settings.AeroIP.IndexOf(ip) >= 0);
+        }
+        private void MessageCommunication_ConnectionStateChangedEvent(object sender, EventArgs e)
+        {
+            bool connected = ((VideoOS.Platform.Messaging.ConnectionStateEventArgs)e).IsConnected;
+        }
+        internal void StopEventProcessors()
+        {
+            // Processors are closed one after another. Each Close waits for its loop to end, and
+            // the entries stay in the dictionary afterwards.
+            foreach (var setting in EventProcessors)
+            {
+                setting.Value?.Close();
+                Logger.Log("Stopped event processor for SelviRio server " + setting.Value.Settings.AeroIP + ".");
+            }
+        }
+    }
+}
