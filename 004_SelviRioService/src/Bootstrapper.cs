@@ -3,9 +3,7 @@ using Nancy;
 using Nancy.Bootstrapper;
 using Nancy.Configuration;
 using Nancy.Conventions;
-using Nancy.Diagnostics;
 using Nancy.TinyIoc;
-using Nancy.ViewEngines;
 
 namespace SelviRio.Service
 {

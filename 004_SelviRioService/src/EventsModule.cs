@@ -6,7 +6,6 @@ using SelviRio.Common;
 using SelviRio.Common.Comms;
 using SelviRio.Service.Domain;
 using Nancy;
-using Nancy.ModelBinding;
 using Newtonsoft.Json;
 
 namespace SelviRio.Service

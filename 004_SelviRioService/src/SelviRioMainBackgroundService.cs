@@ -106,7 +106,7 @@ namespace SelviRio.Service {
                             // Only a change in reachability is enqueued, so a server that stays
                             // online or offline produces no repeated events across the one-second
                             // polls.
-                            EventProcessorManager.Instance.EnqueueToEventProcessor(eventDataDto, selvirioInfo.BaseAddress, enqueueOnlyOfflineOrOnlineStatus: true);
+                            EventProcessorManager.Instance.EnqueueToEventProcessor(eventDataDto, selvirioInfo.BaseAddress, skipValidation: true);
                         }
                     }
                     else
@@ -121,7 +121,7 @@ namespace SelviRio.Service {
                             EventName = selvirioInfo.IsOnline ? "SelviRioIsOnline" : "SelviRioIsOffline"
                         };
 
-                        EventProcessorManager.Instance.EnqueueToEventProcessor(eventDataDto, selvirioInfo.BaseAddress, enqueueOnlyOfflineOrOnlineStatus: true);
+                        EventProcessorManager.Instance.EnqueueToEventProcessor(eventDataDto, selvirioInfo.BaseAddress, skipValidation: true);
                     }
                 }
 

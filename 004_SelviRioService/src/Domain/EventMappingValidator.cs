@@ -68,13 +68,13 @@ namespace SelviRio.Service.Domain
                 {
                     switch (conditionSet.EventNamesCondition.Operator)
                     {
-                        case ConditionOperator.Like:
+                        case ConditionOperator.RegEx:
                             eventNameMatch = RegexMatch(eventDataDto.EventName, conditionSet.EventNamesCondition.Value);
                             break;
-                        case ConditionOperator.Equals:
+                        case ConditionOperator.Matches:
                             eventNameMatch = String.Compare(eventDataDto.EventName, conditionSet.EventNamesCondition.Value, StringComparison.OrdinalIgnoreCase) == 0;
                             break;
-                        case ConditionOperator.NotEquals:
+                        case ConditionOperator.DifferentFrom:
                             eventNameMatch = String.Compare(eventDataDto.EventName, conditionSet.EventNamesCondition.Value, StringComparison.OrdinalIgnoreCase) != 0;
                             break;
                         default:
@@ -93,13 +93,13 @@ namespace SelviRio.Service.Domain
                 {
                     switch (conditionSet.EventTypeCondition.Operator)
                     {
-                        case ConditionOperator.Like:
+                        case ConditionOperator.RegEx:
                             eventTypeMatch = RegexMatch(eventDataDto.EventType, conditionSet.EventTypeCondition.Value);
                             break;
-                        case ConditionOperator.Equals:
+                        case ConditionOperator.Matches:
                             eventTypeMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.EventType, conditionSet.EventTypeCondition.Value) == 0;
                             break;
-                        case ConditionOperator.NotEquals:
+                        case ConditionOperator.DifferentFrom:
                             eventTypeMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.EventType, conditionSet.EventTypeCondition.Value) != 0;
                             break;
                         default:
@@ -128,14 +128,14 @@ namespace SelviRio.Service.Domain
                 {
                     switch (conditionSet.ZonesCondition.Operator)
                     {
-                        case ConditionOperator.Like:
+                        case ConditionOperator.RegEx:
                             zoneNameMatch = eventDataDto.LeafZoneName.Any(leafZoneName => RegexMatch(leafZoneName, conditionSet.ZonesCondition.Value));
                             break;
-                        case ConditionOperator.Equals:
+                        case ConditionOperator.Matches:
                             zoneNameMatch = eventDataDto.LeafZoneName.Any(leafZoneName => StringComparer.OrdinalIgnoreCase.Compare(leafZoneName, conditionSet.ZonesCondition.Value) == 0);
                             break;
-                        case ConditionOperator.NotEquals:
-                            // NotEquals on zones requires that no leaf zone name equals the value;
+                        case ConditionOperator.DifferentFrom:
+                            // DifferentFrom on zones requires that no leaf zone name equals the value;
                             // an event with no leaf zones passes.
                             zoneNameMatch = eventDataDto.LeafZoneName.All(leafZoneName => StringComparer.OrdinalIgnoreCase.Compare(leafZoneName, conditionSet.ZonesCondition.Value) != 0);
                             break;
@@ -153,20 +153,20 @@ namespace SelviRio.Service.Domain
 
             if (conditionSet.AssetsCondition != null)
             {
-                // Starts true, so an operator outside Like, Equals and NotEquals counts as a match
+                // Starts true, so an operator outside RegEx, Matches and DifferentFrom counts as a match
                 // here, while the zone and path blocks start false and count it as a miss.
                 bool assetNameMatch = true;
                 if (conditionSet.AssetsCondition.IsNameFieldCondition)
                 {
                     switch (conditionSet.AssetsCondition.Operator)
                     {
-                        case ConditionOperator.Like:
+                        case ConditionOperator.RegEx:
                             assetNameMatch = RegexMatch(eventDataDto.AssetName, conditionSet.AssetsCondition.Value);
                             break;
-                        case ConditionOperator.Equals:
+                        case ConditionOperator.Matches:
                             assetNameMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.AssetName, conditionSet.AssetsCondition.Value) == 0;
                             break;
-                        case ConditionOperator.NotEquals:
+                        case ConditionOperator.DifferentFrom:
                             assetNameMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.AssetName, conditionSet.AssetsCondition.Value) != 0;
                             break;
                         default:
@@ -188,17 +188,16 @@ namespace SelviRio.Service.Domain
                 {
                     switch (conditionSet.AssetCategoriesCondition.Operator)
                     {
-                        case ConditionOperator.Like:
+                        case ConditionOperator.RegEx:
                             assetCategoryMatch = RegexMatch(eventDataDto.AssetPrimaryCategoryName, conditionSet.AssetCategoriesCondition.Value) || eventDataDto.AssetCategoryNames.Any(assetCategoryName => RegexMatch(assetCategoryName, conditionSet.AssetCategoriesCondition.Value));
                             break;
-                        case ConditionOperator.Equals:
+                        case ConditionOperator.Matches:
                             assetCategoryMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.AssetPrimaryCategoryName, conditionSet.AssetCategoriesCondition.Value) == 0 || eventDataDto.AssetCategoryNames.Any(assetCategoryName => StringComparer.OrdinalIgnoreCase.Compare(assetCategoryName, conditionSet.AssetCategoriesCondition.Value) == 0);
                             break;
-                        case ConditionOperator.NotEquals:
-                            // NotEquals holds when either the primary category differs or no
-                            // secondary name equals the value, so an asset whose only matching
-                            // name is the primary one still passes through the second clause.
-                            assetCategoryMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.AssetPrimaryCategoryName, conditionSet.AssetCategoriesCondition.Value) != 0 || eventDataDto.AssetCategoryNames.All(assetCategoryName => StringComparer.OrdinalIgnoreCase.Compare(assetCategoryName, conditionSet.AssetCategoriesCondition.Value) != 0);
+                        case ConditionOperator.DifferentFrom:
+                            // DifferentFrom holds when the primary category differs and no
+                            // secondary name equals the value, exactly when Matches does not.
+                            assetCategoryMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.AssetPrimaryCategoryName, conditionSet.AssetCategoriesCondition.Value) != 0 && eventDataDto.AssetCategoryNames.All(assetCategoryName => StringComparer.OrdinalIgnoreCase.Compare(assetCategoryName, conditionSet.AssetCategoriesCondition.Value) != 0);
                             break;
                         default:
                             break;
@@ -220,13 +219,13 @@ namespace SelviRio.Service.Domain
                 {
                     switch (conditionSet.PathCondition.Operator)
                     {
-                        case ConditionOperator.Like:
+                        case ConditionOperator.RegEx:
                             pathMatch = RegexMatch(eventDataDto.FullLocationPath, conditionSet.PathCondition.Value);
                             break;
-                        case ConditionOperator.Equals:
+                        case ConditionOperator.Matches:
                             pathMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.FullLocationPath, conditionSet.PathCondition.Value) == 0;
                             break;
-                        case ConditionOperator.NotEquals:
+                        case ConditionOperator.DifferentFrom:
                             pathMatch = StringComparer.OrdinalIgnoreCase.Compare(eventDataDto.FullLocationPath, conditionSet.PathCondition.Value) != 0;
                             break;
                         default:
@@ -255,7 +254,7 @@ namespace SelviRio.Service.Domain
                     if (!eventMapping.IsActive)
                         return false;
                     // Any name-field name condition lets the rule through this prefilter, since a
-                    // regex or NotEquals cannot be judged against the name list. Both
+                    // regex or DifferentFrom cannot be judged against the name list. Both
                     // EventNamesCondition and EventTypeCondition are dereferenced here without
                     // null checks, even though ValidateConditionSet allows either to be null.
                     if (eventMapping.Conditions.EventNamesCondition.SelvirioEventNames.Any(ev => ev.Name == eventDataDto.EventName) || eventMapping.Conditions.EventNamesCondition.IsNameFieldCondition)
