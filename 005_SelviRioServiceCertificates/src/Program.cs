@@ -1,0 +1,92 @@
+using SelviRio.Common;
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+
+namespace SelviRio.Service.Certificates
+{
+  class Program
+  {
+    // Names the SelviRio service's API to HTTP.sys in the certificate binding.
+    static readonly Guid AppId = new Guid( "4f0c3a8e-6b1d-4a52-9d7e-2c5b8f1e7a90" );
+
+    // The name the service's status check looks for when no subject is configured.
+    const string DefaultSubject = "SelviRioIntegrationService";
+
+    static void Main ( string[] args )
+    {
+      if(args.Length < 3)
+      {
+        Console.Error.WriteLine( "Missing arguments." );
+        return;
+      }
+
+      // "<subject> <port> <host> <service>"; an empty subject leaves only the last three.
+      var subject = args.Length > 3 && !String.IsNullOrWhiteSpace( args[0] ) ? args[0] : DefaultSubject;
+      var parseRes = ushort.TryParse( args[args.Length - 3], out ushort port );
+      var hostName = args[args.Length - 2];
+      var serviceName = args[args.Length - 1];
+
+      if(!parseRes || port == 0 || String.IsNullOrWhiteSpace(hostName) || String.IsNullOrWhiteSpace(serviceName))
+      {
+        Console.Error.WriteLine( "Invalid arguments." );
+        return;
+      }
+
+      X509Certificate2 certificate;
+      try
+      {
+        certificate = CertificateUtils.FindCertificates( subject ).OrderByDescending( c => c.NotAfter ).FirstOrDefault() ?? CreateCertificate( subject );
+      }
+      catch(Exception ex)
+      {
+        Console.Error.WriteLine( $"Could not create a certificate for {subject}. {ex.Message}" );
+        return;
+      }
+
+      // A binding left from an earlier certificate is replaced.
+      SSHUtils.DeleteSSLCertificate( port );
+      var res = SSHUtils.RegisterSSLCertificate( port, certificate.Thumbprint, AppId );
+
+      if(res.IsFail)
+      {
+        Console.Error.WriteLine( $"{res.Message} 0.0.0.0:{port}" );
+        return;
+      }
+      else Console.Out.WriteLine( $"{res.Message} 0.0.0.0:{port} CN={subject} {certificate.Thumbprint}" );
+
+      NTAccount account = new SecurityIdentifier( WellKnownSidType.WorldSid, null ).Translate( typeof(NTAccount) ) as NTAccount;
+      var url = $"https://{hostName}:{port}/{serviceName}/";
+
+      SSHUtils.DeleteURLACL( url );
+      res = SSHUtils.RegisterURLACL( url, account.Value );
+
+      if(res.IsFail)
+      {
+        Console.Error.WriteLine( $"{res.Message} {url}\n" );
+        return;
+      }
+      else Console.Out.WriteLine( $"{res.Message} {url}\n" );
+    }
+
+    // A self-signed certificate for the subject, valid for ten years, stored with its key in the
+    // local machine's personal store.
+    static X509Certificate2 CreateCertificate ( string subject )
+    {
+      using(var rsa = RSA.Create( 2048 ))
+      {
+        var request = new CertificateRequest( $"CN={subject}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1 );
+        request.CertificateExtensions.Add( new X509KeyUsageExtension( X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false ) );
+        var created = request.CreateSelfSigned( DateTimeOffset.Now.AddDays( -1 ), DateTimeOffset.Now.AddYears( 10 ) );
+        var certificate = new X509Certificate2( created.Export( X509ContentType.Pfx ), (string)null, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet );
+        var store = new X509Store( StoreName.My, StoreLocation.LocalMachine );
+        store.Open( OpenFlags.ReadWrite );
+        store.Add( certificate );
+        store.Close();
+        return certificate;
+      }
+    }
+  }
+}
