@@ -77,11 +77,11 @@ namespace SelviRio.Service {
             }
             if (sendServiceIntegrationInfoTask == null)
             {
-                sendServiceIntegrationInfoTask = Task.Factory.StartNew(() => SendServiceIntegrationStatusInfo(), TaskCreationOptions.LongRunning);
+                sendServiceIntegrationInfoTask = Task.Factory.StartNew(() => SendServiceIntegrationStatusInfo(), TaskCreationOptions.LongRunning).Unwrap();
             }
         }
 
-        private async void SendServiceIntegrationStatusInfo()
+        private async Task SendServiceIntegrationStatusInfo()
         {
             while (isRunning)
             {
@@ -724,8 +724,8 @@ namespace SelviRio.Service {
                 Logger.Log("Stopping the Main Background Service...");
                 StopCalbeviaCommunications();
                 EventProcessorManager.Instance.StopEventProcessors();
-                // Waits for the login loop, which can take up to a second to notice the flag.
-                loginToCalbeviaTask.Wait();
+                // Waits for the login and status loops, which can take up to a second to notice the flag.
+                Task.WaitAll(loginToCalbeviaTask, sendServiceIntegrationInfoTask);
                 Logger.Log("Main Background Service stopped!");
             }
             catch (Exception ex)
