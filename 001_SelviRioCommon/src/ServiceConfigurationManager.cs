@@ -51,6 +51,7 @@ namespace SelviRio.Common
                 Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
                 using (var writer = new StreamWriter(ConfigPath))
                     serializer.Serialize(writer, stored);
+                Config = config;
                 return true;
             }
             catch (Exception ex)

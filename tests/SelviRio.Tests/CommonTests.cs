@@ -50,6 +50,7 @@ namespace SelviRio.Tests
                 config.VMSBasicPassword = "p@ss word";
                 config.APIPort = 9191;
                 Assert.True(service.SaveConfig(config, true));
+                Assert.Same(config, service.Config);
 
                 Assert.DoesNotContain("p@ss word", File.ReadAllText(path));
                 service.LoadConfig(true);
