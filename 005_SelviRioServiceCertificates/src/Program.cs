@@ -1,7 +1,16 @@
 using SelviRio.Common;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.X509;
 using System;
+using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 
@@ -75,12 +84,27 @@ namespace SelviRio.Service.Certificates
     // local machine's personal store.
     static X509Certificate2 CreateCertificate ( string subject )
     {
-      using(var rsa = RSA.Create( 2048 ))
+      var random = new SecureRandom();
+      var keyPairGenerator = new RsaKeyPairGenerator();
+      keyPairGenerator.Init( new KeyGenerationParameters( random, 2048 ) );
+      var keyPair = keyPairGenerator.GenerateKeyPair();
+      var name = new X509Name( $"CN={subject}" );
+      var generator = new X509V3CertificateGenerator();
+      generator.SetSerialNumber( BigIntegers.CreateRandomInRange( BigInteger.One, BigInteger.Two.Pow( 63 ), random ) );
+      generator.SetSubjectDN( name );
+      generator.SetIssuerDN( name );
+      generator.SetNotBefore( DateTime.UtcNow.AddDays( -1 ) );
+      generator.SetNotAfter( DateTime.UtcNow.AddYears( 10 ) );
+      generator.SetPublicKey( keyPair.Public );
+      generator.AddExtension( X509Extensions.KeyUsage, false, new KeyUsage( KeyUsage.DigitalSignature | KeyUsage.KeyEncipherment ) );
+      var created = generator.Generate( new Asn1SignatureFactory( "SHA256WITHRSA", keyPair.Private, random ) );
+
+      var pkcs12 = new Pkcs12StoreBuilder().Build();
+      pkcs12.SetKeyEntry( subject, new AsymmetricKeyEntry( keyPair.Private ), new[] { new X509CertificateEntry( created ) } );
+      using(var stream = new MemoryStream())
       {
-        var request = new CertificateRequest( $"CN={subject}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1 );
-        request.CertificateExtensions.Add( new X509KeyUsageExtension( X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false ) );
-        var created = request.CreateSelfSigned( DateTimeOffset.Now.AddDays( -1 ), DateTimeOffset.Now.AddYears( 10 ) );
-        var certificate = new X509Certificate2( created.Export( X509ContentType.Pfx ), (string)null, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet );
+        pkcs12.Save( stream, new char[0], random );
+        var certificate = new X509Certificate2( stream.ToArray(), "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet );
         var store = new X509Store( StoreName.My, StoreLocation.LocalMachine );
         store.Open( OpenFlags.ReadWrite );
         store.Add( certificate );

@@ -71,10 +71,15 @@ namespace SelviRio.Tests
                 Assert.Contains($"sslcert\t0.0.0.0:18443\t{ValidCertificate.Thumbprint}", File.ReadAllText(state));
                 Assert.Equal(CertificateStatus.Valid, CertificateUtils.GetCertificateStatusByAppName("SelviRioCertTest"));
                 Assert.Equal("Invalid arguments.", TestHost.RunHelper("Tray/Certificates/SelviRio.Service.Certificates.exe", "SelviRioCertTest 0 + api", state).Error.Trim());
+
+                var created = TestHost.RunHelper("Tray/Certificates/SelviRio.Service.Certificates.exe", "SelviRioCertCreated 18444 + api", state);
+                Assert.Contains("SSL Certificate successfully added 0.0.0.0:18444 CN=SelviRioCertCreated", created.Out);
+                Assert.Equal(CertificateStatus.Valid, CertificateUtils.GetCertificateStatusByAppName("SelviRioCertCreated"));
             }
             finally
             {
                 InMachineStore((store, certificate) => store.Remove(certificate), ValidCertificate);
+                CertificateUtils.FindCertificates("SelviRioCertCreated").ForEach(created => InMachineStore((store, certificate) => store.Remove(certificate), created));
             }
         }
 
