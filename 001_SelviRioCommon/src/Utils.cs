@@ -216,13 +216,14 @@ namespace SelviRio.Common
             input = System.Text.RegularExpressions.Regex.Replace(input, "&apos;", "'");
             input = System.Text.RegularExpressions.Regex.Replace(input, "&lt;", "<");
             input = System.Text.RegularExpressions.Regex.Replace(input, "&gt;", ">");
-            // "&amp;" is replaced last among the entities. This way a literal "&amp;lt;" becomes
-            // "&lt;" rather than "<".
-            input = System.Text.RegularExpressions.Regex.Replace(input, "&amp;", "&");
 
             // Now replace the escaped URL characters back
             input = System.Text.RegularExpressions.Regex.Replace(input, "&#58;", ":"); // Replace '&#58;' with ':'
             input = System.Text.RegularExpressions.Regex.Replace(input, "&#47;", "/");
+
+            // "&amp;" is replaced last of all. This way a literal "&amp;lt;" becomes "&lt;"
+            // rather than "<", and a literal "&amp;#58;" becomes "&#58;" rather than ":".
+            input = System.Text.RegularExpressions.Regex.Replace(input, "&amp;", "&");
 
             return input;
         }
