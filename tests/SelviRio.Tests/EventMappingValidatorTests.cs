@@ -50,6 +50,14 @@ namespace SelviRio.Tests
             Assert.False(Accepts(c => { regex(c); c.EventNamesCondition.Operator = ConditionOperator.DifferentFrom; c.EventNamesCondition.Value = "door forced"; }));
         }
 
+        [Fact]
+        public void AMissingConditionSetAcceptsAndAMissingNameOrTypeConditionCountsAsEmpty()
+        {
+            Assert.Single(new EventMappingValidator(new List<EventMappingRule> { new EventMappingRule { IsActive = true, Conditions = null } }).Validate(Event()));
+            Assert.True(Accepts(c => c.EventNamesCondition = null));
+            Assert.False(Accepts(c => { c.EventTypeCondition = null; c.EventNamesCondition.SelvirioEventNames.Add(new SelviRioEventSpecDto { Id = 4, Name = "Door opened" }); }));
+        }
+
         [Theory]
         [InlineData("staff", true, false)]
         [InlineData("GUARDS", true, false)]

@@ -253,16 +253,18 @@ namespace SelviRio.Service.Domain
                 {
                     if (!eventMapping.IsActive)
                         return false;
+                    // A rule with no condition set goes on to ValidateConditionSet, which accepts it.
                     // Any name-field name condition lets the rule through this prefilter, since a
-                    // regex or DifferentFrom cannot be judged against the name list. Both
-                    // EventNamesCondition and EventTypeCondition are dereferenced here without
-                    // null checks, even though ValidateConditionSet allows either to be null.
-                    if (eventMapping.Conditions.EventNamesCondition.SelvirioEventNames.Any(ev => ev.Name == eventDataDto.EventName) || eventMapping.Conditions.EventNamesCondition.IsNameFieldCondition)
+                    // regex or DifferentFrom cannot be judged against the name list. A missing
+                    // name or type condition counts here as an empty one.
+                    if (eventMapping.Conditions == null)
+                        return true;
+                    if (eventMapping.Conditions.EventNamesCondition?.SelvirioEventNames.Any(ev => ev.Name == eventDataDto.EventName) == true || eventMapping.Conditions.EventNamesCondition?.IsNameFieldCondition == true)
                         return true;
                     // The prefilter compares event names case-sensitively but event types ignoring
                     // case, while ValidateConditionSet matches names by EventSpecId instead.
-                    if (!eventMapping.Conditions.EventTypeCondition.EventTypes.Any(eventType => StringComparer.OrdinalIgnoreCase.Compare(eventType.Name, eventDataDto.EventType) == 0))
-                        return eventMapping.Conditions.EventTypeCondition.IsNameFieldCondition;
+                    if (eventMapping.Conditions.EventTypeCondition?.EventTypes.Any(eventType => StringComparer.OrdinalIgnoreCase.Compare(eventType.Name, eventDataDto.EventType) == 0) != true)
+                        return eventMapping.Conditions.EventTypeCondition?.IsNameFieldCondition == true;
 
                     return true;
                 })
