@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using SelviRio.Common.Comms;
 
@@ -14,5 +15,6 @@ namespace SelviRio.Service.Domain
         public bool IsTest { get; set; }
         public bool FailedSendingLogged { get; set; }
         public bool EnquedAtLeastTwice { get; set; }
+        public DateTime? EventDateTime { get; set; }
     }
 }

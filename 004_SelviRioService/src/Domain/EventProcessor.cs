@@ -150,9 +150,10 @@ namespace SelviRio.Service.Domain
                     }
 
                     // An event's age is taken from its own date, not from when it was queued. A
-                    // missing or unreadable date falls back to the current time, so that event
-                    // does not expire on this pass.
-                    var eventDateTimeOffset = DateTimeParser.ParseDateTimeOrDefaultToNow(eventDto.EventData.Date);
+                    // missing or unreadable date falls back to the time of the event's first pass,
+                    // kept for the later passes, so that event expires after the retention period
+                    // too.
+                    var eventDateTimeOffset = eventDto.EventDateTime ??= DateTimeParser.ParseDateTimeOrDefaultToNow(eventDto.EventData.Date);
                     var eventDateTime = DateTime.UtcNow;
                     // If the conversion throws, eventDateTime stays at the current time and the
                     // retention check below does not expire the event.
