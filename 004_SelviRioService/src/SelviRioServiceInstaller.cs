@@ -80,7 +80,7 @@ namespace SelviRio.Service
             {
                 foreach (var killItem in ProcessesToKill)
                 {
-                    if (File.Exists(killItem.DefaultPath) && killItem.ReLaunch)
+                    if (File.Exists(killItem.DefaultPath) && killItem.ReLaunch && killItem.Killed)
                     {
                         LaunchApplicationNormal(killItem.DefaultPath, "");
                     }
@@ -155,7 +155,7 @@ namespace SelviRio.Service
             {
                 try
                 {
-                    var rule = new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow);
+                    var rule = new FileSystemAccessRule(sid, FileSystemRights.Modify, AccessControlType.Allow);
                     if (!string.IsNullOrEmpty(folder) && Directory.Exists(folder))
                     {
                         DirectorySecurity dSecurity = Directory.GetAccessControl(folder);
@@ -247,7 +247,7 @@ namespace SelviRio.Service
 
         public static void StartService(string serviceName, int timeoutMilliseconds)
         {
-            var service = new ServiceController(serviceName);
+            using var service = new ServiceController(serviceName);
             try
             {
                 var timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
