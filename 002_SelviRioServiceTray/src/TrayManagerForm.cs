@@ -191,7 +191,7 @@ namespace SelviRio.ServiceTray
                         // Old port, new port, "+", "api"; for example 8080 to 9090 gives "8080
                         // 9090 + api".
                         string arguments = string.Join(" ", xmlPort, tmpConfig.APIPort, "+", "api");
-                        Process proc = new Process
+                        using Process proc = new Process
                         {
                             StartInfo = new ProcessStartInfo
                             {
@@ -215,14 +215,17 @@ namespace SelviRio.ServiceTray
                             return;
                         }
                         // Any text on standard error blocks saving the settings and switches the
-                        // final message icon to Warning; standard output is only shown.
+                        // final message icon to Warning; standard output is only shown. Standard
+                        // output is read while standard error is, so neither pipe fills up.
+                        var outputRead = proc.StandardOutput.ReadToEndAsync();
                         string err = proc.StandardError.ReadToEnd();
                         if (!string.IsNullOrEmpty(err))
                         {
                             sb.AppendLine(err);
                             canSaveSettings = false;
                         }
-                        string output = proc.StandardOutput.ReadToEnd();
+                        string output = outputRead.Result;
+                        proc.WaitForExit();
                         if(!string.IsNullOrEmpty(output))
                         {
                             sb.AppendLine(output);
@@ -237,11 +240,13 @@ namespace SelviRio.ServiceTray
                         // password was changed, send http request to the service, to configure it there
                         if (serviceController.Status == ServiceControllerStatus.Running)
                         {
-                            // Created once and reused for later password changes while the tray
-                            // runs.
-                            if (httpClient == null)
+                            // Sent to the port the service was started with, as a new port only
+                            // takes effect on restart. Reused for later password changes while
+                            // that port stays the same.
+                            if (httpClient == null || httpClient.BaseAddress.Port != xmlPort)
                             {
-                                Uri serverUri = new Uri(string.Format("http://localhost:{0}/api/password", tmpConfig.APIPort));
+                                httpClient?.Dispose();
+                                Uri serverUri = new Uri(string.Format("http://localhost:{0}/api/password", xmlPort));
                                 httpClient = new HttpClient
                                 {
                                     BaseAddress = serverUri
@@ -269,6 +274,8 @@ namespace SelviRio.ServiceTray
                             }
                             catch (Exception expt)
                             {
+                                // As for a non-success reply, the new settings are not written.
+                                canSaveSettings = false;
                                 MessageBox.Show(expt.Message, "Calbevia Zentalor SelviRio Integration service", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 Logger.Log(expt);
                             }
@@ -287,9 +294,11 @@ namespace SelviRio.ServiceTray
                         tmpConfig.VMSBasicPassword = pwd;
                     }
                     // The resource text holds a %path% placeholder that is replaced with the
-                    // config file location.
-                    sb.AppendLine(Resources.msgSettingsSaved.Replace("%path%", ConfigManager.ConfigPath));
-                    if (MessageBox.Show(sb.ToString(), "SelviRio Integration service", MessageBoxButtons.YesNo, mib) == DialogResult.Yes)
+                    // config file location. It is shown, and a restart offered, only when the
+                    // settings were saved.
+                    if (canSaveSettings)
+                        sb.AppendLine(Resources.msgSettingsSaved.Replace("%path%", ConfigManager.ConfigPath));
+                    if (sb.Length > 0 && MessageBox.Show(sb.ToString(), "SelviRio Integration service", canSaveSettings ? MessageBoxButtons.YesNo : MessageBoxButtons.OK, mib) == DialogResult.Yes)
                     {
                         // Changes take effect only after a restart, which is offered, not forced.
                         RestartService();
@@ -357,6 +366,7 @@ namespace SelviRio.ServiceTray
                         stateChange = true;
                     }
                     notifyIcon.Visible = true;
+                    notifyIcon.Icon?.Dispose();
                     notifyIcon.Icon = new Icon(Resources.SelviRioServiceStopped, new Size(16, 16));
                     // Start stays disabled while the settings editor is open.
                     mniStart.Enabled = (settingsEditorForm == null);
@@ -370,6 +380,7 @@ namespace SelviRio.ServiceTray
                         stateChange = true;
                     }
                     notifyIcon.Visible = true;
+                    notifyIcon.Icon?.Dispose();
                     notifyIcon.Icon = new Icon(Resources.SelviRioServiceStarted, new Size(16, 16));
                     mniStart.Enabled = false;
                     mniStop.Enabled = true;
@@ -388,6 +399,7 @@ namespace SelviRio.ServiceTray
             {
                 notifyIcon.Text = "SelviRio service is not installed";
                 notifyIcon.Visible = true;
+                notifyIcon.Icon?.Dispose();
                 notifyIcon.Icon = new Icon(Resources.SelviRioServiceStopped, new Size(16, 16));
                 timer?.Stop();
                 mniStart.Enabled = false;
@@ -398,6 +410,7 @@ namespace SelviRio.ServiceTray
             {
                 notifyIcon.Text = "SelviRio service error";
                 notifyIcon.Visible = true;
+                notifyIcon.Icon?.Dispose();
                 notifyIcon.Icon = new Icon(Resources.SelviRioServiceStopped, new Size(16, 16));
                 timer?.Stop();
                 mniStart.Enabled = false;
