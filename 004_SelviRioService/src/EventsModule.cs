@@ -33,9 +33,8 @@ namespace SelviRio.Service
 
                 Stream stream = Request.Body;
                 int length = (int)stream.Length;
-                byte[] buffer = new Byte[length];
-                stream.Read(buffer, 0, length);
-                var str = System.Text.Encoding.Default.GetString(buffer);
+                byte[] buffer = new BinaryReader(stream).ReadBytes(length);
+                var str = System.Text.Encoding.UTF8.GetString(buffer);
                 
                 Logger.Log(str);
 
@@ -47,6 +46,7 @@ namespace SelviRio.Service
                 catch (Exception ex)
                 {
                     Logger.Log($"Could not deserialize to EventDataDto.Trying another option. {ex}");
+                    return HttpStatusCode.BadRequest;
                 }
                 return HttpStatusCode.OK;
             }

@@ -45,6 +45,7 @@ namespace SelviRio.Service {
         private Task sendServiceIntegrationInfoTask = null;
 
         private bool failedLoginWasLogged = false;
+        private bool eventProcessorsStarted = false;
 
         private readonly List<object> messageRegistrationObjects = new List<object>();
         private readonly List<SelviRioSettings> selviRioSettings = new List<SelviRioSettings>();
@@ -138,8 +139,8 @@ namespace SelviRio.Service {
             {
                 try
                 {
-                    // Once logged on, the loop keeps spinning every second without doing anything
-                    // until the service stops.
+                    // Once logged on and the event processors started, the loop keeps spinning
+                    // every second without doing anything until the service stops.
                     if (!EnvironmentManager.Instance.ApplicationLoggedOn)
                     {
                         var result = LoginToCalbevia(failedLoginWasLogged);
@@ -148,16 +149,6 @@ namespace SelviRio.Service {
                         {
                             Logger.Log("Logged in to Management Server.");
                             StartCalbeviaCommunications();
-
-                            // Settings are loaded only after communications start, so the
-                            // configuration-changed handler is already registered when the first
-                            // load happens.
-                            var allSettings = GetAllSelviRioSettings();
-                            // Settings are appended here and replaced only by the
-                            // configuration-changed handler.
-                            selviRioSettings.AddRange(allSettings);
-                            var (queueSize, queueRetentionInSeconds) = GetIntegrationServiceSettings();
-                            EventProcessorManager.Instance.StartEventProcessors(selviRioSettings, queueSize, queueRetentionInSeconds);
                         }
                         else
                         {
@@ -177,6 +168,22 @@ namespace SelviRio.Service {
                             // in.
                             retryNeeded = result.IsSafeToRetry;
                         }
+                    }
+                    // Repeated on each pass until the queue options can be read and the processors
+                    // start.
+                    if (EnvironmentManager.Instance.ApplicationLoggedOn && !eventProcessorsStarted)
+                    {
+                        var (queueSize, queueRetentionInSeconds) = GetIntegrationServiceSettings();
+                        // Settings are loaded only after communications start, so the
+                        // configuration-changed handler is already registered when the first
+                        // load happens.
+                        var allSettings = GetAllSelviRioSettings();
+                        // Settings are appended here and replaced only by the
+                        // configuration-changed handler.
+                        lock (selviRioSettings)
+                            selviRioSettings.AddRange(allSettings);
+                        EventProcessorManager.Instance.StartEventProcessors(selviRioSettings, queueSize, queueRetentionInSeconds);
+                        eventProcessorsStarted = true;
                     }
                 }
                 catch (Exception ex)
@@ -319,9 +326,11 @@ namespace SelviRio.Service {
             {
                 if (!failedLoginWasLogged)
                 {
-                    Logger.Log($"Error connecting to {serverUri.DnsSafeHost}: {ex}");
+                    Logger.Log($"Error connecting to {serverUri?.DnsSafeHost}: {ex}");
                 }
-                VideoOS.Platform.SDK.Environment.RemoveServer(serverUri);
+                // A VMS address that cannot be parsed fails before the server is added.
+                if (serverUri != null)
+                    VideoOS.Platform.SDK.Environment.RemoveServer(serverUri);
                 return MIPLoginResult.FailNoRetry(ex);
             }
 
@@ -380,12 +389,17 @@ namespace SelviRio.Service {
                     var allSettings = GetAllSelviRioSettings();
                     // The list is cleared and refilled rather than merged, so removed servers
                     // disappear from the health polling as well.
-                    selviRioSettings.Clear();
-                    selviRioSettings.AddRange(allSettings);
+                    lock (selviRioSettings)
+                    {
+                        selviRioSettings.Clear();
+                        selviRioSettings.AddRange(allSettings);
+                    }
 
                     var (queueSize, queueRetentionInSeconds) = GetIntegrationServiceSettings();
 
                     EventProcessorManager.Instance.RefreshEventProcessors(allSettings, queueSize, queueRetentionInSeconds);
+                    // The refresh starts the processors that the login loop may still be waiting to start.
+                    eventProcessorsStarted = true;
                 }
             }
             catch (Exception ex)
@@ -480,7 +494,10 @@ namespace SelviRio.Service {
                 // Servers are checked one at a time, so one poll lasts at least as long as all
                 // health and certificate calls together; with the one-second pause, three servers
                 // taking 200 ms each repeat roughly every 1.6 seconds.
-                foreach (var settings in selviRioSettings)
+                List<SelviRioSettings> polledSettings;
+                lock (selviRioSettings)
+                    polledSettings = selviRioSettings.ToList();
+                foreach (var settings in polledSettings)
                 {
                     var webClient = SelviRioHttpClientProvider.Instance.GetSelviRioHttpClientWithNoAuthenticationFor(settings);
 
@@ -708,6 +725,9 @@ namespace SelviRio.Service {
         }
         private void StopCalbeviaCommunications()
         {
+            // Nothing was started when the service never logged in.
+            if (messageCommunication == null)
+                return;
             // Filters are unregistered before the connection manager stops so no handler runs on a
             // stopped connection.
             messageRegistrationObjects.ForEach(obj => messageCommunication.UnRegisterCommunicationFilter(obj));

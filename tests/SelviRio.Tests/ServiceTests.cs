@@ -93,10 +93,10 @@ namespace SelviRio.Tests
         [Fact]
         public void PostedEventIsSentToTheZoneCamerasOnlyWhenARuleAcceptsIt()
         {
-            var name = "Panic " + Guid.NewGuid();
+            var name = "Pánico " + Guid.NewGuid();
             Assert.Equal(HttpStatusCode.OK, Post("events/", $"{{\"EventId\":5,\"EventName\":\"{name}\",\"EventType\":\"Alarm\",\"AssetName\":\"Tag 9\",\"LeafZoneId\":[7]}}"));
             Assert.Equal(HttpStatusCode.OK, Post("events/", "{\"EventName\":\"Unmapped\",\"EventType\":\"Info\",\"LeafZoneId\":[7]}"));
-            Assert.Equal(HttpStatusCode.OK, Post("events", "not json"));
+            Assert.Equal(HttpStatusCode.BadRequest, Post("events", "not json"));
 
             Assert.True(TestHost.WaitUntil(() => service.Run.Sent("Control.TriggerCommand").Any()), service.Run.Log);
             var analytics = service.Run.Sent("Server.NewEventCommand").Single(m => ((string)m.SelectToken("Data.Vendor.CustomData"))?.Contains(name) == true);
@@ -172,6 +172,12 @@ namespace SelviRio.Tests
                 System.Threading.Thread.Sleep(2500);
                 Assert.DoesNotContain("Logged in to Management Server.", run.Log);
             }
+            using (var run = new ServiceRun("", c => c.VMSIP = "no such host").Start())
+            {
+                Assert.True(TestHost.WaitUntil(() => run.Log.Contains("Unable to login to Management Server.")), run.Log);
+                Assert.Contains("Error connecting to : System.UriFormatException", run.Log);
+                Assert.DoesNotContain("NullReferenceException", run.Log);
+            }
         }
 
         [Fact]
@@ -190,8 +196,13 @@ namespace SelviRio.Tests
         public void SettingsAreBackedUpUsedWhenTheVmsHasNoneAndQueuedUpToTheVmsQueueSize()
         {
             var settings = RunningService.Settings($"http://127.0.0.1:{TestHost.FreePort()}");
-            using (var run = new ServiceRun(RunningService.Vms(1, settings)).Start())
+            using (var run = new ServiceRun(RunningService.Vms(1, settings)))
             {
+                // The VMS configuration cannot be read at the first login: the processors start once it can.
+                File.WriteAllText(run.VmsFile, "<vms>");
+                run.Start();
+                Assert.True(TestHost.WaitUntil(() => run.Log.Contains("Logged in to Management Server.") && run.Log.Contains("XmlException")), run.Log);
+                run.WriteVms(RunningService.Vms(1, settings));
                 Assert.True(TestHost.WaitUntil(() => Processor(run, "Started", settings.AeroIP) == 1), run.Log);
                 Assert.Contains(settings.AeroIP, File.ReadAllText(Path.Combine(run.Folder, Utils.ProgDataFolder, "SelviRioConfigurationBackup.xml")));
                 Assert.True(run.Stop(), run.Log);
@@ -206,6 +217,17 @@ namespace SelviRio.Tests
                 for (var i = 0; i < 2; i++)
                     client.PostAsync($"http://127.0.0.1:{run.ApiPort}/api/events/", new StringContent("{\"EventName\":\"Stuck\",\"EventType\":\"Alarm\",\"LeafZoneId\":[3]}")).Wait();
                 Assert.Contains("was NOT queued for processing due to full queue", run.Log);
+            }
+        }
+
+        [Fact]
+        public void EventFromAHostThatIsOnlyPartOfAServerAddressIsDropped()
+        {
+            using (var run = new ServiceRun(RunningService.Vms(10, RunningService.Settings($"http://127.0.0.10:{TestHost.FreePort()}"))).Start())
+            {
+                Assert.True(TestHost.WaitUntil(() => run.Log.Contains("Started event processor")), run.Log);
+                new HttpClient().PostAsync($"http://127.0.0.1:{run.ApiPort}/api/events/", new StringContent("{\"EventName\":\"Panic\",\"EventType\":\"Alarm\",\"LeafZoneId\":[7]}")).Wait();
+                Assert.Contains("Received event Alarm from an unknown SelviRio server 127.0.0.1. The event was dropped.", run.Log);
             }
         }
 

@@ -134,6 +134,8 @@ namespace SelviRio.Tests
         {
             var info = new ProcessStartInfo("mono-service", $"-l:\"{LockFile}\" -d:\"{Folder}\" \"{Path.Combine(TestHost.BinFolder, "Service", "SelviRio.Service.exe")}\"") { UseShellExecute = false };
             info.EnvironmentVariables["VIDEOOS_VMS_FILE"] = VmsFile;
+            // A host whose default code page is not UTF-8.
+            info.EnvironmentVariables["LC_ALL"] = "C";
             var logged = Log.Length;
             Process.Start(info).WaitForExit();
             Assert.True(TestHost.WaitUntil(() => Log.Substring(logged).Contains("Web API started") && File.Exists(LockFile)), Log);

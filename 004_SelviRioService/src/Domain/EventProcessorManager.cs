@@ -92,9 +92,11 @@ namespace SelviRio.Service.Domain
 
         private EventProcessor GetEventProcessorByIP(string ip)
         {
-            // This is a substring match, not an equality test. An address contained in another
-            // server's address can select the wrong processor, and the first match wins.
-            return EventProcessors.Values.FirstOrDefault(ep => ep.Settings.AeroIP.IndexOf(ip) >= 0);
+            // The whole address (status events) or its host (events posted from that host) must
+            // match, so an address that is only part of another server's address selects nothing.
+            // An address without a scheme is read as https, as the health client does.
+            return EventProcessors.Values.FirstOrDefault(ep => ep.Settings.AeroIP == ip ||
+                Uri.TryCreate(ep.Settings.AeroIP.Contains("://") ? ep.Settings.AeroIP : "https://" + ep.Settings.AeroIP, UriKind.Absolute, out var address) && string.Equals(address.DnsSafeHost, ip, StringComparison.OrdinalIgnoreCase));
         }
         private void MessageCommunication_ConnectionStateChangedEvent(object sender, EventArgs e)
         {
