@@ -56,8 +56,8 @@ namespace SelviRio.Service.Certificates
       }
 
       // A binding left from an earlier certificate is replaced.
-      SSHUtils.DeleteSSLCertificate( port );
-      var res = SSHUtils.RegisterSSLCertificate( port, certificate.Thumbprint, AppId );
+      NetshUtils.DeleteSSLCertificate( port );
+      var res = NetshUtils.RegisterSSLCertificate( port, certificate.Thumbprint, AppId );
 
       if(res.IsFail)
       {
@@ -69,8 +69,8 @@ namespace SelviRio.Service.Certificates
       NTAccount account = new SecurityIdentifier( WellKnownSidType.WorldSid, null ).Translate( typeof(NTAccount) ) as NTAccount;
       var url = $"https://{hostName}:{port}/{serviceName}/";
 
-      SSHUtils.DeleteURLACL( url );
-      res = SSHUtils.RegisterURLACL( url, account.Value );
+      NetshUtils.DeleteURLACL( url );
+      res = NetshUtils.RegisterURLACL( url, account.Value );
 
       if(res.IsFail)
       {

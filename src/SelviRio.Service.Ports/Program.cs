@@ -29,7 +29,7 @@ namespace SelviRio.Service.Ports
       var url = $"http://{hostName}:{oldPort}/{serviceName}/";
 
       // The old reservation must be removed first; if that fails, the new one is never made.
-      var res = SSHUtils.DeleteURLACL( url );
+      var res = NetshUtils.DeleteURLACL( url );
 
       if(res.IsFail)
       {
@@ -43,7 +43,7 @@ namespace SelviRio.Service.Ports
       NTAccount account = new SecurityIdentifier( WellKnownSidType.WorldSid, null ).Translate( typeof(NTAccount) ) as NTAccount;
       url = $"http://{hostName}:{port}/{serviceName}/";
 
-      res = SSHUtils.RegisterURLACL( url, account.Value );
+      res = NetshUtils.RegisterURLACL( url, account.Value );
 
       if(res.IsFail)
       {

@@ -96,12 +96,12 @@ namespace SelviRio.Service
             {
                 var conf = new ServiceConfigurationManager();
                 conf.LoadConfig(true);
-                SSHUtils.DeleteAllMatchingURLACL($"+:{conf.Config.APIPort}/api/");
-                SSHUtils.DeleteAllMatchingURLACL($"*:{conf.Config.APIPort}/api/");
+                NetshUtils.DeleteAllMatchingURLACL($"+:{conf.Config.APIPort}/api/");
+                NetshUtils.DeleteAllMatchingURLACL($"*:{conf.Config.APIPort}/api/");
                 var everyone = (NTAccount)new SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount));
                 var user = everyone.Value;
 
-                SSHUtils.RegisterURLACL($"http://+:{conf.Config.APIPort}/api/", user);
+                NetshUtils.RegisterURLACL($"http://+:{conf.Config.APIPort}/api/", user);
             }
             catch(Exception ex)
             {

@@ -52,10 +52,10 @@ namespace SelviRio.Tests
             Environment.SetEnvironmentVariable("NETSH_STATE", NetshState("urlacl\thttp://+:8080/api/\tEveryone\nurlacl\thttps://+:8080/api/\tEveryone\nurlacl\thttp://+:9090/api/\tEveryone\n"));
             Environment.SetEnvironmentVariable("PATH", TestHost.NetshFolder + ":" + Environment.GetEnvironmentVariable("PATH"));
 
-            SSHUtils.DeleteAllMatchingURLACL("+:8080/api/");
+            NetshUtils.DeleteAllMatchingURLACL("+:8080/api/");
 
             Assert.Equal("urlacl\thttp://+:9090/api/\tEveryone", File.ReadAllText(Environment.GetEnvironmentVariable("NETSH_STATE")).Trim());
-            Assert.True(SSHUtils.DeleteURLACL("http://+:8080/api/").IsFail);
+            Assert.True(NetshUtils.DeleteURLACL("http://+:8080/api/").IsFail);
         }
 
         [Fact]

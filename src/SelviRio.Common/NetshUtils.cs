@@ -8,7 +8,7 @@ namespace SelviRio.Common
     /// URL reservations and SSL bindings of HTTP.sys, made with `netsh http`. Each call runs netsh
     /// and takes its exit code and output as the result.
     /// </summary>
-    public static class SSHUtils
+    public static class NetshUtils
     {
         public class Result
         {
