@@ -18,7 +18,7 @@ namespace SelviRio.Common
     public static class Utils
     {
         
-        private static string _driverLetter = null;
+        private static string _driveLetter = null;
         public static string ServiceName = "SelviRio Service";
         public static string CompanyName = "Calbevia";
         public static string AppFriendlyName = "SelviRio";
@@ -107,18 +107,18 @@ namespace SelviRio.Common
         {
             get
             {
-                if (_driverLetter != null) return _driverLetter;
+                if (_driveLetter != null) return _driveLetter;
                 try
                 {
                     // Takes the first character of the service path, for example "D" from
                     // "D:\Program Files\...". A null path throws here and lands in the fallback.
-                    _driverLetter = GetServiceFolderPath().FirstOrDefault().ToString();
+                    _driveLetter = GetServiceFolderPath().FirstOrDefault().ToString();
                 }
                 catch
                 {
-                    _driverLetter = "C";
+                    _driveLetter = "C";
                 }
-                return _driverLetter;
+                return _driveLetter;
             }
         }
 
@@ -131,9 +131,9 @@ namespace SelviRio.Common
         {
             get
             {
-                var comp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), CompanyName);
-                var complath = Path.Combine(comp, AppFriendlyName);
-                return DriveLetter + complath.Substring(1);
+                var companyPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), CompanyName);
+                var folderPath = Path.Combine(companyPath, AppFriendlyName);
+                return DriveLetter + folderPath.Substring(1);
             }
         }
 
@@ -144,9 +144,9 @@ namespace SelviRio.Common
         {
             get
             {
-                var comp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), CompanyName);
-                var complath = Path.Combine(comp, ServiceName);
-                return DriveLetter + complath.Substring(1);
+                var companyPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), CompanyName);
+                var folderPath = Path.Combine(companyPath, ServiceName);
+                return DriveLetter + folderPath.Substring(1);
             }
         }
 
@@ -358,13 +358,13 @@ namespace SelviRio.Common
             if (areaNb > 128) throw new Exception("> 128 not allowed!");
 
             List<byte> areaBytes = new List<byte>();
-            int siftBy = areaNb%8;
+            int shiftBy = areaNb%8;
             int extrabytes = areaNb/8;
             // A multiple of 8 sits in the last bit of the previous byte rather than the first bit
             // of a new one.
-            if (siftBy == 0)
+            if (shiftBy == 0)
             {
-                siftBy = 8;
+                shiftBy = 8;
                 --extrabytes;
             }
 
@@ -373,7 +373,7 @@ namespace SelviRio.Common
                 areaBytes.Insert(0, 0);
             }
 
-            var areabyte = GetAreaByte((ushort)siftBy);
+            var areabyte = GetAreaByte((ushort)shiftBy);
             areaBytes.Add((byte)areabyte);
 
             return areaBytes.ToArray();
@@ -386,9 +386,7 @@ namespace SelviRio.Common
         public static int GetAreaByte(ushort areaNb)
         {
             if (areaNb > 8) throw new Exception(">8 not allowed!");
-            int builder = 0x1;
-            int base64shift = 8 - areaNb;
-            return builder << base64shift;
+            return 0x1 << (8 - areaNb);
         }
 
         public static string RemoveIllegalCharactersFromString(string text)
