@@ -53,7 +53,7 @@ namespace SelviRio.Service
             catch (Exception ex)
             {
                 Logger.Log($"Error receiving SelviRio event raw data from {host}: {ex}");
-                var result = (Nancy.Response)$"{ex}"; 
+                Response result = $"{ex}";
                 result.StatusCode = HttpStatusCode.InternalServerError;
                 return result;
             }

@@ -36,7 +36,7 @@ namespace SelviRio.Service {
         private static readonly Guid SelviRioQueueSizePropertyID = new Guid("bf39c282-9918-4220-87d2-148844e349de");
 
         private const string SelviRioServersSettingsKey = "SelviRioServersSettingsKey";
-        private readonly string SelviRioConfigurationBackupFilePath = Path.Combine(Utils.ProgDataFolder, "SelviRioConfigurationBackup.xml");
+        private readonly string SelviRioConfigurationBackupFilePath = Path.Combine(Utils.ProgDataFolder, SelviRioConfigurationBackupFileName);
         private const string SelviRioConfigurationBackupFileName = "SelviRioConfigurationBackup.xml";
         private MessageCommunication messageCommunication = null;
         private bool messageCommunicationDisconnectedWasLogged = false;
@@ -173,7 +173,7 @@ namespace SelviRio.Service {
                     // start.
                     if (EnvironmentManager.Instance.ApplicationLoggedOn && !eventProcessorsStarted)
                     {
-                        var (queueSize, queueRetentionInSeconds) = GetIntegrationServiceSettings();
+                        var (queueSize, queueRetentionInMinutes) = GetIntegrationServiceSettings();
                         // Settings are loaded only after communications start, so the
                         // configuration-changed handler is already registered when the first
                         // load happens.
@@ -182,7 +182,7 @@ namespace SelviRio.Service {
                         // configuration-changed handler.
                         lock (selviRioSettings)
                             selviRioSettings.AddRange(allSettings);
-                        EventProcessorManager.Instance.StartEventProcessors(selviRioSettings, queueSize, queueRetentionInSeconds);
+                        EventProcessorManager.Instance.StartEventProcessors(selviRioSettings, queueSize, queueRetentionInMinutes);
                         eventProcessorsStarted = true;
                     }
                 }
@@ -395,9 +395,9 @@ namespace SelviRio.Service {
                         selviRioSettings.AddRange(allSettings);
                     }
 
-                    var (queueSize, queueRetentionInSeconds) = GetIntegrationServiceSettings();
+                    var (queueSize, queueRetentionInMinutes) = GetIntegrationServiceSettings();
 
-                    EventProcessorManager.Instance.RefreshEventProcessors(allSettings, queueSize, queueRetentionInSeconds);
+                    EventProcessorManager.Instance.RefreshEventProcessors(allSettings, queueSize, queueRetentionInMinutes);
                     // The refresh starts the processors that the login loop may still be waiting to start.
                     eventProcessorsStarted = true;
                 }
@@ -697,7 +697,7 @@ namespace SelviRio.Service {
             }
         }
 
-        private (int queueSize, int queueRetentionInSeconds) GetIntegrationServiceSettings()
+        private (int queueSize, int queueRetentionInMinutes) GetIntegrationServiceSettings()
         {
             XmlNode queueSizeNode = Configuration.Instance.GetOptionsConfiguration(SelviRioQueueSizePropertyID, false);
             XmlNode queueRetentionNode = Configuration.Instance.GetOptionsConfiguration(SelviRioQueueRetentionPropertyID, false);
@@ -710,9 +710,9 @@ namespace SelviRio.Service {
             // A non-numeric value throws here; at startup the exception is caught by the login
             // loop, which then retries after a second.
             var queueSize = Convert.ToInt32(queueSetting.Value);
-            var queueRetentionInSeconds = Convert.ToInt32(retentionSetting.Value);
+            var queueRetentionInMinutes = Convert.ToInt32(retentionSetting.Value);
 
-            return (queueSize, queueRetentionInSeconds);
+            return (queueSize, queueRetentionInMinutes);
         }
 
         private KeyValuePair<string, string> GetInnerText(XmlNode xmlNode)

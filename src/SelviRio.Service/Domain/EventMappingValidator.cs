@@ -32,8 +32,7 @@ namespace SelviRio.Service.Domain
 
             if (eventMappingsForEvent.Count == 0)
             {
-                int logEventId = 0;
-                Logger.Log($"SelviRio event \"{eventDataDto.EventName}\" ({eventDataDto.EventId}) was not found in any event mapping.", false, Logger.LogLevel.Default, logEventId, "INIT");
+                Logger.Log($"SelviRio event \"{eventDataDto.EventName}\" ({eventDataDto.EventId}) was not found in any event mapping.", false, Logger.LogLevel.Default, 0, "INIT");
                 return results;
             }
 
@@ -42,8 +41,7 @@ namespace SelviRio.Service.Domain
                 if (ValidateConditionSet(eventDataDto, eventMapping.Conditions))
                 {
                     results.Add(eventMapping);
-                    int logEventId = 0;
-                    Logger.Log($"SelviRio event {eventDataDto.EventName} ({eventDataDto.EventId}) was validated for the event mapping \"{eventMapping.Name}\" and was mapped to the VMS event(s) \"{string.Join(", ", eventMapping.XProtectEvents.Select(ev => ev.Name))}\".", false, Logger.LogLevel.Default, logEventId, "INIT");
+                    Logger.Log($"SelviRio event {eventDataDto.EventName} ({eventDataDto.EventId}) was validated for the event mapping \"{eventMapping.Name}\" and was mapped to the VMS event(s) \"{string.Join(", ", eventMapping.XProtectEvents.Select(ev => ev.Name))}\".", false, Logger.LogLevel.Default, 0, "INIT");
                 }
             }
 
@@ -115,9 +113,8 @@ namespace SelviRio.Service.Domain
 
             bool nonEventConditionMatch = false;
 
-            bool zonesAndPathMatch = false;
-            bool nameFilterEmpty = false;
-            bool objectFilterEmpty = false;
+            bool zoneFilterEmpty = false;
+            bool assetFilterEmpty = false;
             bool categoryFilterEmpty = false;
             bool pathFilterEmpty = false;
 
@@ -145,10 +142,10 @@ namespace SelviRio.Service.Domain
                 }
                 else
                 {
-                    nameFilterEmpty = conditionSet.ZonesCondition.Zones.Count == 0;
+                    zoneFilterEmpty = conditionSet.ZonesCondition.Zones.Count == 0;
                     zoneNameMatch = conditionSet.ZonesCondition.Zones.Any(zone => eventDataDto.LeafZoneId.Contains(zone.Id));
                 }
-                zonesAndPathMatch |= zoneNameMatch;
+                nonEventConditionMatch |= zoneNameMatch;
             }
 
             if (conditionSet.AssetsCondition != null)
@@ -175,10 +172,10 @@ namespace SelviRio.Service.Domain
                 }
                 else
                 {
-                    objectFilterEmpty = conditionSet.AssetsCondition.Assets.Count == 0;
+                    assetFilterEmpty = conditionSet.AssetsCondition.Assets.Count == 0;
                     assetNameMatch = conditionSet.AssetsCondition.Assets.Any(asset => asset.Id == eventDataDto.AssetId);
                 }
-                zonesAndPathMatch |= assetNameMatch;
+                nonEventConditionMatch |= assetNameMatch;
             }
 
             if (conditionSet.AssetCategoriesCondition != null)
@@ -208,7 +205,7 @@ namespace SelviRio.Service.Domain
                     categoryFilterEmpty = conditionSet.AssetCategoriesCondition.Categories.Count == 0;
                     assetCategoryMatch = conditionSet.AssetCategoriesCondition.Categories.Any(category => category.Id == eventDataDto.AssetPrimaryCategoryId);
                 }
-                zonesAndPathMatch |= assetCategoryMatch;
+                nonEventConditionMatch |= assetCategoryMatch;
             }
 
             if (conditionSet.PathCondition != null)
@@ -232,16 +229,14 @@ namespace SelviRio.Service.Domain
                             break;
                     }
                 }
-                zonesAndPathMatch |= pathMatch;
+                nonEventConditionMatch |= pathMatch;
             }
 
             // A rule whose zone, asset and category lists are all empty and whose path is blank
             // matches any location. This fallback needs all four flags true, so a rule that omits
             // any one of those four conditions never gets it, and neither does a name-field zone,
             // asset or category condition, because those branches never set their flag.
-            zonesAndPathMatch = zonesAndPathMatch || (nameFilterEmpty && objectFilterEmpty && categoryFilterEmpty && pathFilterEmpty);
-
-            nonEventConditionMatch = zonesAndPathMatch;
+            nonEventConditionMatch = nonEventConditionMatch || (zoneFilterEmpty && assetFilterEmpty && categoryFilterEmpty && pathFilterEmpty);
 
             return eventNameOrTypeMatch && nonEventConditionMatch;
         }

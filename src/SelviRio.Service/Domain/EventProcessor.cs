@@ -153,13 +153,13 @@ namespace SelviRio.Service.Domain
                     // missing or unreadable date falls back to the time of the event's first pass,
                     // kept for the later passes, so that event expires after the retention period
                     // too.
-                    var eventDateTimeOffset = eventDto.EventDateTime ??= DateTimeParser.ParseDateTimeOrDefaultToNow(eventDto.EventData.Date);
+                    var parsedEventDateTime = eventDto.EventDateTime ??= DateTimeParser.ParseDateTimeOrDefaultToNow(eventDto.EventData.Date);
                     var eventDateTime = DateTime.UtcNow;
                     // If the conversion throws, eventDateTime stays at the current time and the
                     // retention check below does not expire the event.
                     try
                     {
-                        eventDateTime = eventDateTimeOffset.ToUniversalTime();
+                        eventDateTime = parsedEventDateTime.ToUniversalTime();
                     }
                     catch
                     {

@@ -106,10 +106,10 @@ namespace SelviRio.Service.Domain
         {
             // Processors are closed one after another. Each Close waits for its loop to end, and
             // the entries stay in the dictionary afterwards.
-            foreach (var setting in EventProcessors)
+            foreach (var entry in EventProcessors)
             {
-                setting.Value?.Close();
-                Logger.Log("Stopped event processor for SelviRio server " + setting.Value.Settings.AeroIP + ".");
+                entry.Value?.Close();
+                Logger.Log("Stopped event processor for SelviRio server " + entry.Value.Settings.AeroIP + ".");
             }
         }
     }
